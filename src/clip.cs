@@ -21,7 +21,7 @@ namespace clip
         {
             Console.WriteLine(@"Enumerating Formats:");
 
-            string[] fmts = Clipboard.GetDataObject().GetFormats();
+            string[] fmts = (Clipboard.GetDataObject() ?? new DataObject()).GetFormats();
             foreach (string str in fmts)
             {
                 Console.WriteLine(@"  {0}", str);
@@ -137,6 +137,7 @@ namespace clip
 
             this.effect = new MemoryStream(4);
             this.effect.Write(data, 0, data.Length);
+            this.effect.Position = 0;
             
         }
 
@@ -150,7 +151,7 @@ namespace clip
             // carried over or the mark would apply to nothing.
             if (Clipboard.ContainsFileDropList())
             {   
-                dataObj.SetFileDropList(Clipboard.GetFileDropList());
+                dataObj.SetData(DataFormats.FileDrop, FileActionCmd.GetFileNames());
             }
             
             // Clear runs only after the current file list has been read into the new data object;
