@@ -320,6 +320,7 @@ namespace clip
                             // Waiting per file keeps the external commands in order, one at a
                             // time.
                             p.WaitForExit();
+                            p.Dispose();
                         }
                         
                     }
@@ -430,6 +431,16 @@ namespace clip
             eval(cmds);
         }
 
+        private static string NextArg(string[] args, int i)
+        {
+            if (i + 1 < args.Length)
+                return args[i + 1];
+            Console.WriteLine(@"Missing argument for: {0}", args[i]);
+            new HelpCmd().eval();
+            Environment.Exit(1);
+            return null;
+        }
+
         static void Main(string[] args)
         {
             cmds = new List<Cmd>();
@@ -442,9 +453,9 @@ namespace clip
                     cmds.Add(new FormatsCmd());
                 else if (str == "display")
                 {
-                    // Commands that take an argument consume the next word; if none follows, the
-                    // index is out of range and nothing runs.
-                    cmds.Add(new DisplayCmd(args[i + 1]));
+                    // Commands that take an argument consume the next word; if none follows,
+                    // NextArg shows the usage and the process fails before anything runs.
+                    cmds.Add(new DisplayCmd(NextArg(args, i)));
                     i++;
                 }
                 else if (str == "text")
@@ -465,12 +476,12 @@ namespace clip
                     cmds.Add(new FileActionCmd("drop"));
                 else if (str == "faction")
                 {
-                    cmds.Add(new FileActionCmd(args[i + 1]));
+                    cmds.Add(new FileActionCmd(NextArg(args, i)));
                     i++;
                 }
                 else if (str == "files")
                 {
-                    cmds.Add(new FileToClipboard(args[i + 1]));
+                    cmds.Add(new FileToClipboard(NextArg(args, i)));
                     i++;
                 }
                 else if (str == "cut")
@@ -483,7 +494,7 @@ namespace clip
                     cmds.Add(new TextToFileListCmd());
                 else if (str == "put")
                 {
-                    cmds.Add(new PutTextCmd(args[i + 1]));
+                    cmds.Add(new PutTextCmd(NextArg(args, i)));
                     i++;
                 }
                 else

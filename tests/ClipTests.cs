@@ -197,10 +197,11 @@ public class ClipTests : IDisposable
     }
 
     [Fact]
-    public void MissingArgument_StopsTheWholeSequence()
+    public void MissingArgument_ShowsTheUsageAndStopsTheWholeSequence()
     {
         var (code, output) = Clip("put", "x", "text", "display");
         Assert.NotEqual(0, code);
-        Assert.Equal("", output);
+        Assert.StartsWith("Missing argument for: display\nClip v1.11 - A Clipboard tool for the Command Line\n", output);
+        Assert.DoesNotContain("\nx\n", output);
     }
 }
